@@ -1,0 +1,77 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Highlighting;
+using AvaloniaEdit.Highlighting.Xshd;
+using System;
+using System.Xml;
+using Lormenex.ViewModels;
+using TextBox = Avalonia.Controls.TextBox;
+
+namespace Lormenex;
+
+public sealed partial class MainWindow : Window
+{
+	private readonly MainViewModel _vm = new();
+	private readonly DispatcherTimer _scroll = new() { Interval = TimeSpan.FromMilliseconds(250) };
+
+	public MainWindow()
+	{
+		InitializeComponent();
+		DataContext = _vm;
+
+		try
+		{
+			using var stream = AssetLoader.Open(new Uri("avares://GaldeRa/Assets/Luau.xshd"));
+			using var xml = XmlReader.Create(stream);
+			Editor.SyntaxHighlighting = HighlightingLoader.Load(xml, HighlightingManager.Instance);
+		}
+		catch (Exception ex) when (ex is XmlException or HighlightingDefinitionInvalidException) { }
+
+		_vm.PropertyChanged += OnVmChanged;
+
+		Composer.AddHandler(KeyDownEvent, OnComposerKeyDown, RoutingStrategies.Tunnel);
+
+		Editor.KeyDown += (_, e) =>
+		{
+			if (e.Key == Key.S && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+			{
+				_vm.SaveCommand.Execute(null);
+				e.Handled = true;
+			}
+		};
+
+		_scroll.Tick += (_, _) => ChatScroll.ScrollToEnd();
+		Opened += async (_, _) => await _vm.StartAsync();
+		Closing += (_, _) => _vm.Shutdown();
+	}
+
+	private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+	{
+		if (e.PropertyName == nameof(MainViewModel.SelectedDoc))
+			Editor.Document = _vm.SelectedDoc?.Document ?? new TextDocument();
+		else if (e.PropertyName == nameof(MainViewModel.IsBusy))
+		{
+			if (_vm.IsBusy) _scroll.Start();
+			else { _scroll.Stop(); ChatScroll.ScrollToEnd(); }
+		}
+	}
+
+	private async void OnTreeDoubleTapped(object? sender, TappedEventArgs e)
+	{
+		if (Tree.SelectedItem is NodeVm node)
+			await _vm.OpenNodeAsync(node);
+	}
+
+	private void OnComposerKeyDown(object? sender, KeyEventArgs e)
+	{
+		if (e.Key != Key.Enter || e.KeyModifiers.HasFlag(KeyModifiers.Shift)) return;
+		e.Handled = true;
+		_vm.Input = Composer.Text ?? "";
+		if (_vm.CanSend) _vm.SendCommand.Execute(null);
+	}
+}
