@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -23,6 +26,15 @@ public sealed partial class MainWindow : Window
 	{
 		InitializeComponent();
 		DataContext = _vm;
+
+		// les gabarits de HtmlPreview.cs et AssetDialog.axaml.cs, confiés à leurs contrôles
+		Tree.ItemTemplate = new FuncTreeDataTemplate<NodeVm>((node, _) => IconNameTemplate.Build(node)!, node => node.Children);
+		DocTabs.ItemsPanel = DocTabsPanel;
+		DocTabs.ItemTemplate = DocTabTemplate;
+		Messages.ItemsPanel = MessagesPanel;
+		Messages.DataTemplates.Add(new FuncDataTemplate<UserItem>((item, _) => UserBubbleTemplate.Build(item)!));
+		Messages.DataTemplates.Add(new FuncDataTemplate<ApprovalItem>((_, _) => BuildAssetRequestItem()));
+		Messages.DataTemplates.Add(new FuncDataTemplate<AssistantItem>((item, _) => item.IsError ? ErrorBanner(item) : AssistantBubbleTemplate.Build(item)!));
 
 		try
 		{
@@ -66,6 +78,15 @@ public sealed partial class MainWindow : Window
 		if (Tree.SelectedItem is NodeVm node)
 			await _vm.OpenNodeAsync(node);
 	}
+
+	// une réponse en erreur s'affiche en bandeau
+	private static Control ErrorBanner(AssistantItem item) => new Border
+	{
+		Background = new SolidColorBrush(Color.Parse("#33E5484D")),
+		CornerRadius = new CornerRadius(8),
+		Padding = new Thickness(10, 8),
+		Child = new SelectableTextBlock { Text = item.Text, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Salmon },
+	};
 
 	private void OnComposerKeyDown(object? sender, KeyEventArgs e)
 	{

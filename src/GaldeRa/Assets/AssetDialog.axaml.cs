@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using System.Runtime.Versioning;
-using Lormenex.Core;
 
 namespace Lormenex
 {

@@ -145,7 +145,7 @@ public sealed class Agent
         Action<ToolUse> onToolStart,
         Action<ToolUse, string, bool> onToolDone,
         Func<ToolUse, Task<bool>> approve,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var usedTools = false;
         var nudged = false;

@@ -50,12 +50,12 @@ internal static class AgentTest
         try
         {
             await agent.RunAsync(history,
-                onDelta: t => Stream(t),
-                onToolUse: u => Flush("\n[outil] " + u.Name + " " + u.Args.ToJsonString()),
-                onToolResult: (u, result, ok) =>
+                onText: t => Stream(t),
+                onToolStart: u => Flush("\n[outil] " + u.Name + " " + u.Args.ToJsonString()),
+                onToolDone: (u, result, ok) =>
                     Flush("[résultat " + (ok ? "ok" : "ERREUR") + "] " +
                           (result.Length > 300 ? result[..300] + "…" : result)),
-                confirm: _ => Task.FromResult(false));
+                approve: _ => Task.FromResult(false));
             Flush("\nFIN");
             return 0;
         }

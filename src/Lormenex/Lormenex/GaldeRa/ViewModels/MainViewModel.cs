@@ -403,12 +403,12 @@ public sealed partial class MainViewModel : ObservableObject
                     activities[use.Id] = activity;
                     Items.Add(activity);
                 }),
-                onToolEnd: (use, result, ok) => Dispatcher.UIThread.Post(() =>
+                onToolDone: (use, result, ok) => Dispatcher.UIThread.Post(() =>
                 {
                     if (activities.TryGetValue(use.Id, out var a)) a.Status = ok ? "done" : "error";
                     if (ok && use.Name == "write_script" && use.Path is { } p) OpenOrRefreshAsync(p);
                 }),
-                ask: use => AskAsync(use),
+                approve: use => AskAsync(use),
                 ct: _runCts.Token);
         }
         catch (OperationCanceledException) { }
