@@ -52,7 +52,7 @@ namespace Lormenex
             allow.Classes.Add("primary");
             allow.Padding = new Thickness(16, 6);
             allow.Content = "Autoriser";
-            allow.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.AllowCommand"));
+            allow.Bind(Button.CommandProperty, new Binding("DataContext.AllowCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
             allow.Bind(Button.CommandParameterProperty, new Binding());
             actions.Children.Add(allow);
 
@@ -60,7 +60,7 @@ namespace Lormenex
             deny.Classes.Add("outline");
             deny.Padding = new Thickness(16, 6);
             deny.Content = "Refuser";
-            deny.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.DenyCommand"));
+            deny.Bind(Button.CommandProperty, new Binding("DataContext.DenyCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
             deny.Bind(Button.CommandParameterProperty, new Binding());
             actions.Children.Add(deny);
 

@@ -149,7 +149,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         else
         {
-            BridgeText = _hasConnectedBefore ? "Studio déconnecté" : "En attente du plugin Roblox Studio";
+            BridgeText = info ?? (_hasConnectedBefore ? "Studio déconnecté" : "En attente du plugin Roblox Studio");
             PlaceName = "";
             Roots.Clear();
             ShowEmptyExplorer = true;
