@@ -143,7 +143,7 @@ public static class CloudStub
 
 /// <summary>
 /// The stand-in's "model", a plain rule written from the request: <c>/tool_name {json}</c> calls that
-/// tool; a tool result gets a short markdown summary; anything else gets a reply built from its text.
+/// tool; a tool result gets a short markdown summary (none for an empty one); anything else gets a reply built from its text.
 /// </summary>
 public static class ChatModel
 {
@@ -183,6 +183,7 @@ public static class ChatModel
         var name = messages.SelectMany(m => m?["tool_calls"]?.AsArray() ?? new JsonArray())
             .FirstOrDefault(c => c?["id"]?.GetValue<string>() == id)?["function"]?["name"]?.GetValue<string>() ?? "outil";
         var result = tool["content"]?.GetValue<string>() ?? "";
+        if (result.Trim().Length == 0) return "";   // rien à résumer : réponse vide
         if (result.StartsWith("Erreur :")) return $"L'outil `{name}` a échoué :\n\n> {result[8..].Trim()}";
         var lines = result.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         return $"**{name}** a répondu ({lines.Length} ligne(s)) :\n\n```\n{string.Join('\n', lines.Take(12))}\n```";

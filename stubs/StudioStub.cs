@@ -54,27 +54,21 @@ public sealed class StudioStub(string placeJson)
     public async Task RunAsync(CancellationToken ct)
     {
         foreach (var s in _place["services"]!.AsArray()) _services.Add(Load(s!, null));
-        try
+        while (!ct.IsCancellationRequested)
         {
-            while (true)
+            try
             {
-                try
-                {
-                    if (_session == null && !await HelloAsync(ct)) await Task.Delay(1000, ct);
-                    else await PollAsync(ct);
-                }
-                catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
-                {
-                    _session = null;   // le programme est parti : on le cherche à nouveau
-                }
+                if (_session == null && !await HelloAsync(ct)) await Task.Delay(1000, ct);
+                else await PollAsync(ct);
+            }
+            catch (Exception e) when (e is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
+            {
+                if (!ct.IsCancellationRequested) _session = null;   // le programme est parti : on le cherche à nouveau
             }
         }
-        catch (OperationCanceledException)
-        {
-            if (_session != null)
-                try { await _http.PostAsync($"{_base}/bye?session={_session}", null); }
-                catch (HttpRequestException) { }
-        }
+        if (_session != null)
+            try { await _http.PostAsync($"{_base}/bye?session={_session}", null); }
+            catch (HttpRequestException) { }
     }
 
     private async Task<bool> HelloAsync(CancellationToken ct)
