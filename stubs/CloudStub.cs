@@ -67,7 +67,7 @@ public static class CloudStub
             return Results.Json(reply);
         });
         app.MapPost("/api/ide/refresh", (JsonObject body) =>
-            refresh.TryRemove(body["refresh_token"]?.GetValue<string>() ?? "", out var email)
+            refresh.TryGetValue(body["refresh_token"]?.GetValue<string>() ?? "", out var email)
                 ? Results.Json(Issue(email))
                 : Results.StatusCode(401));
 

@@ -158,7 +158,7 @@ public sealed class StudioStub(string placeJson)
             {
                 var i = Find(Str(a, "path"));
                 i.Name = Str(a, "name");
-                Event("changed", i);
+                Event("renamed", i);
                 return new JsonObject { ["node"] = Node(i) };
             }
             case "move":

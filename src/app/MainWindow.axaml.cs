@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
 		else if (e.PropertyName == nameof(MainViewModel.IsBusy))
 		{
 			if (_vm.IsBusy) _scroll.Start();
-			else { _scroll.Stop(); ChatScroll.ScrollToEnd(); }
+			else { _scroll.Stop(); Dispatcher.UIThread.Post(ChatScroll.ScrollToEnd, DispatcherPriority.Background); }
 		}
 	}
 
