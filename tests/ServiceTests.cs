@@ -69,6 +69,12 @@ public class ServiceTests
         Assert.Equal(history[1]!["tool_calls"]![0]!["id"]!.GetValue<string>(), tool["tool_call_id"]!.GetValue<string>());
         Assert.True(text.Count > 1);
         Assert.Contains("search_docs", string.Concat(text));
+
+        // Un argument texte passé comme nombre reste un argument, pas une exception.
+        (history, _, done) = await TurnAsync("/search_docs {\"query\":42}");
+        Assert.True(Assert.Single(done).Ok);
+        Assert.Equal("42", done[0].Use.Describe().Detail);
+        Assert.Single(history, m => m!["role"]!.GetValue<string>() == "tool");
     }
 
     [Fact]

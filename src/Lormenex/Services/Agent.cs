@@ -257,7 +257,7 @@ public sealed class Agent
         onText("\n\nJ'ai atteint la limite d'étapes pour cette demande. Dis-moi de continuer si besoin.");
     }
 
-    private static string Arg(JsonObject a, string name) => a[name]?.GetValue<string>() ?? "";
+    private static string Arg(JsonObject a, string name) => a[name]?.ToString() ?? "";
 
     private async Task<string> ExecuteAsync(ToolUse use, CancellationToken ct)
     {
