@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
 		InitializeComponent();
 		DataContext = _vm;
 
-		// les gabarits de HtmlPreview.cs et AssetDialog.axaml.cs, confiés à leurs contrôles
+		// les gabarits de MainWindow.Templates.cs et MainWindow.AssetRequest.cs, confiés à leurs contrôles
 		Tree.ItemTemplate = new FuncTreeDataTemplate<NodeVm>((node, _) => IconNameTemplate.Build(node)!, node => node.Children);
 		DocTabs.ItemsPanel = DocTabsPanel;
 		DocTabs.ItemTemplate = DocTabTemplate;
