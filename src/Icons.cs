@@ -83,7 +83,7 @@ public sealed class StatusConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
     {
         if (_mode == "dot")
-            return value is bool b && b ? Brushes.White : (IBrush)Brushes.Transparent;
+            return value is bool b && b ? Brushes.White : Brushes.Transparent;
         return (value as string) == _mode;
     }
 

@@ -331,17 +331,17 @@ public sealed class Agent
             case "search_assets":
             {
                 var json = await _api.GetKnowledgeAsync($"/api/lormenex/assets?q={Uri.EscapeDataString(Arg(a,"query"))}&kind={Uri.EscapeDataString(Arg(a,"kind"))}&limit=12", ct);
-                var sb = new System.Text.StringBuilder();
-                foreach (var item in System.Text.Json.Nodes.JsonNode.Parse(json)?["items"]?.AsArray() ?? new())
+                var sb = new StringBuilder();
+                foreach (var item in JsonNode.Parse(json)?["items"]?.AsArray() ?? new())
                     sb.AppendLine($"{item!["id"]} | {item["name"]} | par {item["creator"]}{(item["hasScripts"]?.GetValue<bool>()==true ? " | contient des scripts" : "")}");
                 return sb.Length==0 ? "(aucun résultat, essaie d'autres mots-clés)" : sb.ToString();
             }
             case "insert_asset":
             {
-                var args=new System.Text.Json.Nodes.JsonObject{["assetId"]=a["asset_id"]?.DeepClone(),["parentPath"]=Arg(a,"parent_path")};
-                if(a["name"]!=null)args["name"]=Arg(a,"name");
-                var r=await _bridge.CallAsync("insert",args,ct);
-                var nodes=r?["nodes"]?.AsArray()??new System.Text.Json.Nodes.JsonArray();
+                var args = new JsonObject { ["assetId"] = a["asset_id"]?.DeepClone(), ["parentPath"] = Arg(a, "parent_path") };
+                if (a["name"] != null) args["name"] = Arg(a, "name");
+                var r = await _bridge.CallAsync("insert", args, ct);
+                var nodes = r?["nodes"]?.AsArray() ?? new JsonArray();
                 return "Asset inséré : " + string.Join(", ", nodes.Select(n => n!["path"]?.ToString()));
             }
             case "load_skill":
@@ -368,8 +368,8 @@ public sealed class Agent
     {
         try
         {
-            var n = System.Text.Json.Nodes.JsonNode.Parse(json)?[field];
-            if (n is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var s)) return s;
+            var n = JsonNode.Parse(json)?[field];
+            if (n is JsonValue v && v.TryGetValue<string>(out var s)) return s;
             return n?.ToJsonString() ?? json;
         }
         catch (System.Text.Json.JsonException) { return json; }

@@ -1,22 +1,19 @@
 using System;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using System.Net;
 
 namespace Lormenex.Services;
 
-/// <summary>API 层错误</summary>
+/// <summary>Erreur renvoyée par le service</summary>
 public sealed class ApiException : Exception
 {
-    public ApiException(string message, System.Net.HttpStatusCode status) : base(message)
+    public ApiException(string message, HttpStatusCode status) : base(message)
     {
         Status = status;
     }
-    public System.Net.HttpStatusCode Status { get; }
+    public HttpStatusCode Status { get; }
 }
 
-/// <summary>账户状态</summary>
+/// <summary>État du compte</summary>
 public sealed record Account(
     string Email,
     string Plan,
@@ -26,7 +23,7 @@ public sealed record Account(
     int CostPerReply,
     bool ModelReady);
 
-/// <summary>一条 SSE 事件 - 用 abstract record + subtype 表达 tagged union</summary>
+/// <summary>Un événement du flux SSE : un record abstrait et ses sous-types, une union étiquetée</summary>
 public abstract record ChatEvent;
 public sealed record TextDelta(string Text) : ChatEvent;
 public sealed record ToolCall(string Id, string Name, string Arguments) : ChatEvent;

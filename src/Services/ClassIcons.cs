@@ -74,7 +74,7 @@ public sealed class ClassIcons
         var target = new RenderTargetBitmap(new PixelSize(Cell, Cell));
         using (var ctx = target.CreateDrawingContext())
         {
-            ctx.DrawImage(_sheet, new Avalonia.Rect(x, 0, Cell, Cell), new Avalonia.Rect(0, 0, Cell, Cell));
+            ctx.DrawImage(_sheet, new Rect(x, 0, Cell, Cell), new Rect(0, 0, Cell, Cell));
         }
         _cache[idx] = target;
         return target;
@@ -86,7 +86,7 @@ public sealed class ClassIcons
         var target = new RenderTargetBitmap(new PixelSize(Cell, Cell));
         using (var ctx = target.CreateDrawingContext())
         {
-            ctx.DrawRectangle(null, new Pen(Brushes.Gray, 1.4), new Avalonia.Rect(2.5, 2.5, 11, 11), 2, 2);
+            ctx.DrawRectangle(null, new Pen(Brushes.Gray, 1.4), new Rect(2.5, 2.5, 11, 11), 2, 2);
         }
 
         _fallback = target;
